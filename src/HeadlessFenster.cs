@@ -525,36 +525,36 @@ public sealed class HeadlessFenster : IHostWindow, IZwischenablageFormate,
     }
 
     /// <summary>
-    /// Stellt einen Text in Arbeit (<see cref="EingabeArt.KompositionNeu"/> vor dem
-    /// ersten, <c>KompositionAendert</c> danach), bis der Test ihn mit
+    /// Stellt einen Text in Arbeit (<see cref="EingabeArt.KompositionBeginn"/> vor dem
+    /// ersten, <c>KompositionFortschritt</c> danach), bis der Test ihn mit
     /// <see cref="BeendeKomposition"/> festsetzt. <paramref name="cursor"/> ist die
     /// Stelle im Text.
     /// </summary>
     public void Komponiere(string text, int cursor = -1)
     {
-        // The first call opens with an empty KompositionNeu (cursor -1) before the text. Later
-        // calls only send KompositionAendert.
+        // The first call opens with an empty KompositionBeginn (cursor -1) before the text. Later
+        // calls only send KompositionFortschritt.
         if (!_komponiert)
         {
-            var neu = EingabeEreignis.Komposition(EingabeArt.KompositionNeu, "", -1, Zeit);
+            var neu = EingabeEreignis.Komposition(EingabeArt.KompositionBeginn, "", -1, Zeit);
             Gib(in neu);
         }
         _komponiert = true;
 
-        var aendert = EingabeEreignis.Komposition(EingabeArt.KompositionAendert, text, cursor, Zeit);
+        var aendert = EingabeEreignis.Komposition(EingabeArt.KompositionFortschritt, text, cursor, Zeit);
         Gib(in aendert);
     }
 
     /// <summary>
     /// Schließt die Komposition mit <paramref name="ergebnis"/> ab
-    /// (<see cref="EingabeArt.KompositionEndet"/>).
+    /// (<see cref="EingabeArt.KompositionEnde"/>).
     /// </summary>
     public void BeendeKomposition(string ergebnis)
     {
-        // BeendeKomposition without an earlier Komponiere still sends KompositionEndet. The next
+        // BeendeKomposition without an earlier Komponiere still sends KompositionEnde. The next
         // Komponiere then opens a new composition.
         _komponiert = false;
-        var endet = EingabeEreignis.Komposition(EingabeArt.KompositionEndet, ergebnis, -1, Zeit);
+        var endet = EingabeEreignis.Komposition(EingabeArt.KompositionEnde, ergebnis, -1, Zeit);
         Gib(in endet);
     }
 

@@ -28,7 +28,7 @@ public sealed class HeadlessHost : IWellavikHost, IFensterHost, IHostLebenszyklu
         try { Lebenszyklus.Melde(phase); }
         finally {
             // Die Phase wird erst nach dem Melden gelesen, damit die neue gilt.
-            bool unsichtbar = Lebenszyklus.Phase is Lebensphase.Verborgen or Lebensphase.Eingefroren;
+            bool unsichtbar = Lebenszyklus.Phase is Lebensphase.Hintergrund or Lebensphase.Beendet;
             if (unsichtbar != _verborgen) {
                 _verborgen = unsichtbar;
                 // A copy is iterated because a window can close while handling the notice and

@@ -28,7 +28,7 @@ public sealed class Lebenszyklus
         _fehlerweg = fehlerweg;
     }
 
-    /// <summary>Die zuletzt gemeldete Phase; am Anfang <see cref="Lebensphase.Nichts"/>.</summary>
+    /// <summary>Die zuletzt gemeldete Phase; am Anfang <see cref="Lebensphase.Erstellt"/>.</summary>
     public Lebensphase Phase { get; private set; }
 
     public event Action<Lebensphase>? PhaseGeaendert;
@@ -36,10 +36,10 @@ public sealed class Lebenszyklus
     /// <summary>Meldung des Hosts. Jede neue Phase erreicht die Abonnenten.</summary>
     public void Melde(Lebensphase neu)
     {
-        // Ignores values past Beendet, the initial Nichts, a repeat of the current phase and
+        // Ignores values past Beendet, the initial Erstellt, a repeat of the current phase and
         // anything after Beendet, so the subscribers never see a phase twice in a row or one after
         // the end.
-        if (neu > Lebensphase.Beendet || neu == Lebensphase.Nichts || neu == Phase
+        if (neu > Lebensphase.Beendet || neu == Lebensphase.Erstellt || neu == Phase
             || Phase == Lebensphase.Beendet)
         {
             return;
@@ -109,7 +109,7 @@ public sealed class Lebenszyklus
     {
         // The first report jumps straight to the target; there is no earlier phase to walk
         // through.
-        if (alt == Lebensphase.Nichts) return ziel;
+        if (alt == Lebensphase.Erstellt) return ziel;
         // Toward Beendet the walk goes forward one phase at a time and stops when it reaches
         // Hintergrund, so the end always follows Hintergrund.
         if (ziel == Lebensphase.Beendet)

@@ -8,4 +8,4 @@ namespace Wellavik.UI.Hosts.Barriere;
 /// </summary>
 public readonly record struct BarriereEreignis(BarriereEreignisArt Art, int Id,
     BarriereEigenschaft Eigenschaften = BarriereEigenschaft.Keine, string? Text = null,
-    AutomationLiveSetting Dringlichkeit = AutomationLiveSetting.Aus);
+    AutomationLiveSetting Dringlichkeit = AutomationLiveSetting.Off);

@@ -595,6 +595,8 @@ public sealed class Barrierebaum : IAutomationsBeobachter
             Zustand = AutomationZustand.Offscreen,
             Rechteck = new Rect(0, 0, Endlich(_wurzel.Bounds.Width), Endlich(_wurzel.Bounds.Height)),
             KinderFeld = [.. _puffer],
+            ElternId = 0, Muster = BarriereMuster.Keine, Kennwort = false, Live = AutomationLiveSetting.Off, Ausrichtung = AutomationOrientation.Unbekannt,
+            Umschaltzustand = ToggleState.Off, Klappzustand = ExpandCollapseState.LeafNode, Bereich = default, Bildlauf = default, Text = default, WertNurLesen = false,
         };
         _puffer.Clear();
         _neu[wurzel.Id] = knoten;
@@ -859,13 +861,14 @@ public sealed class Barrierebaum : IAutomationsBeobachter
             ElternId = eltern,
             KinderFeld = kinder,
             Rolle = rolle,
+            Meldung = false,
             Name = name ?? Begrenze(Sicher(peer, p => p.GetName(), daten.Name), MaxText),
             Hilfetext = Begrenze(Sicher(peer, p => p.GetHelpText(), daten.Hilfetext), MaxText),
             Zustand = Sicher(peer, p => p.GetZustand(), daten.Zustand),
             Muster = muster,
             Kennwort = kennwort,
             Live = Sicher(peer, p => p.GetLiveSetting(), daten.LiveSetting),
-            Ausrichtung = rolle == AutomationRolle.Reihe ? Sicher(peer, p => p.GetOrientation(), AutomationOrientation.Keine) : AutomationOrientation.Keine,
+            Ausrichtung = rolle == AutomationRolle.Reihe ? Sicher(peer, p => p.GetOrientation(), AutomationOrientation.Unbekannt) : AutomationOrientation.Unbekannt,
             Rechteck = rechteck,
             Wert = wert is null || kennwort ? "" : Begrenze(Sicher(peer, wert, w => w.Value, ""), MaxWert),
             WertNurLesen = wert is not null && Sicher(peer, wert, w => w.IsReadOnly, true),

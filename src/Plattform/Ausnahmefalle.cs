@@ -275,8 +275,8 @@ public static class MobilZustand
     /// <summary>Der Zustand, in den vom jetzigen zum gewünschten zu wechseln ist; <c>null</c>, wenn nichts zu tun ist.</summary>
     public static WindowState? Wechsel(WindowState jetzt, WindowState ziel) => (ziel, jetzt) switch
     {
-        (WindowState.FullScreen, not WindowState.FullScreen) => WindowState.FullScreen,
-        (WindowState.Normal or WindowState.Maximized, WindowState.FullScreen) => WindowState.Normal,
+        (WindowState.Vollbild, not WindowState.Vollbild) => WindowState.Vollbild,
+        (WindowState.Normal or WindowState.Maximiert, WindowState.Vollbild) => WindowState.Normal,
         _ => null,
     };
 }

@@ -56,7 +56,8 @@ public sealed class Fensterwurzel : UIElement {
     public void ZeigeFokus() {
         double neu = 0;
         if (EingabeVerwaltung.Von(this)?.Fokus is { } fokus && Inhalt is { } inhalt && IstUnter(fokus, inhalt)) {
-            double unten = Transformiere(new(0, 0, fokus.Bounds.Width, fokus.Bounds.Height), fokus.LokalZuWurzel).Bottom + _hebung;
+            // Measured from where the content is arranged now, so a second call before the next frame lifts no further.
+            double unten = Transformiere(new(0, 0, fokus.Bounds.Width, fokus.Bounds.Height), fokus.LokalZuWurzel).Bottom - inhalt.Bounds.Y + _sicher.Top;
             double sicht = Bounds.Height - Math.Max(_sicher.Bottom, Tastatur.Bottom);
             neu = Math.Max(0, unten - sicht);
         }

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Text;
 using Wellavik.UI.Media;
@@ -17,9 +16,6 @@ internal static partial class PdfVektor
   /// <returns>Der Inhaltsstrom, noch mit den Platzhaltern der Glyphen.</returns>
   internal static string Seite(DrawingList liste, double hoehe, IPdfMittel mittel)
   {
-    // The writer turns the same value into the MediaBox height this way, so the flip lands on the
-    // page edge even for a non-finite or oversized height.
-    hoehe = double.IsFinite(hoehe) && hoehe > 0 ? Math.Min(hoehe, 14400) : 1;
     var seite = new StringBuilder("0.75 0 0 -0.75 0 ").Append(Z(hoehe)).Append(" cm\n");
     var w = seite;
     // One entry per push. A group keeps the builder it interrupted, so its content can go into its
@@ -57,13 +53,6 @@ internal static partial class PdfVektor
         case Zeichenbefehl when uebergehen:
           break;
         case SchiebeTransformation(var m):
-          // A singular matrix squeezes everything under it to nothing, and PDF readers reject it
-          // in cm, so its content is skipped.
-          if (m.Umgekehrt() is null)
-          {
-            Schiebe(Art.Uebergangen);
-            break;
-          }
           w.Append("q ").Append(Matrix(m)).Append(" cm\n");
           Schiebe(Art.Zustand);
           break;
@@ -102,7 +91,7 @@ internal static partial class PdfVektor
         case ZeichneGeometrie(var g, var pinsel, var stift):
           Geometrie(w, g, pinsel, stift, mittel);
           break;
-        case ZeichneBild(var bild, var ziel) when !ziel.IsEmpty && double.IsFinite(ziel.Right) && double.IsFinite(ziel.Bottom):
+        case ZeichneBild(var bild, var ziel):
           // An image paints the unit square with y up; the negative height flips it back under the
           // page's y-down transform.
           w.Append("q ").Append(Z(ziel.Width)).Append(" 0 0 ").Append(Z(-ziel.Height)).Append(' ')
@@ -123,13 +112,12 @@ internal static partial class PdfVektor
   private static void Glyphen(StringBuilder w, ZeichneGlyphen z, IPdfMittel mittel)
   {
     var c = Farbe(z.Pinsel);
-    // The record does not enforce equal lengths, so only glyphs with an origin are drawn.
-    var n = Math.Min(z.Glyphen.Length, z.Ursprung.Length);
-    if (c.A == 0 || n == 0 || !(z.Groesse > 0)) return;
+    // Like a fill, fully transparent text writes nothing.
+    if (c.A == 0) return;
     w.Append("q ");
     if (c.A < 255) w.Append('/').Append(mittel.Deckkraft(c.A / 255d, 1)).Append(" gs ");
     Rgb(w, c).Append(" rg\nBT /").Append(mittel.Schrift(z.Schrift)).Append(' ').Append(Z(z.Groesse)).Append(" Tf\n");
-    for (var i = 0; i < n; i++)
+    for (var i = 0; i < z.Glyphen.Length; i++)
     {
       // Tm replaces the text matrix for every glyph; its -1 turns the glyph upright again under
       // the y-down page transform.

@@ -90,7 +90,7 @@ public class MenuItem : UIElement {
 
     /// <summary>Löst <see cref="Click"/> aus, wenn der Eintrag bedienbar ist.</summary>
     public void MeldeKlick() {
-        if (IsEnabled) Click?.Invoke(this, EventArgs.Empty);
+        if (IstBedienbar) Click?.Invoke(this, EventArgs.Empty);
     }
 
     // The sub-items belong to the drop-down, which is laid out elsewhere, not to the item's own area.

@@ -96,7 +96,7 @@ public static class NativesMenue {
         Visual? kind = null;
         for (int i = 0; element.TryGetVisualChild(i, ref kind); i++) {
             // Children other than items and separators have no native form and are left out.
-            if (kind is MenuItem m) eintraege.Add(new(m.Header, false, m.IsEnabled, Eintraege(m), m));
+            if (kind is MenuItem m) eintraege.Add(new(m.Header, false, m.IstBedienbar, Eintraege(m), m));
             else if (kind is Separator) eintraege.Add(new("", true, false, [], null));
         }
         return [.. eintraege];

@@ -51,7 +51,11 @@ public sealed class EingabeVerwaltung {
         if (element is not null && (!element.IstBedienbar || element.Wurzel != _wurzel)) return false;
         if (Fokus == element) return true;
         Fokus = element;
+        // Focus is part of what a screen reader reads, so the observer hears of the move.
+        (element ?? _wurzel).Beobachte();
         MeldeTexteingabe();
+        // A field of the same kind reports no change, yet it still has to come into view above the open keyboard.
+        if (_texteingabe.Aktiv && _wurzel.Tastatur != default) _wurzel.ZeigeFokus();
         return true;
     }
 

@@ -35,7 +35,6 @@ public sealed class Theme {
 
 /// <summary>Wählt die Designsprache und legt Designs an.</summary>
 public static class ThemeAuswahl {
-    private const int MaxZwischenspeicher = 256;
     private static readonly ConcurrentDictionary<Schluessel, Theme> _themes = new();
 
     /// <summary>Die Designsprache des laufenden Betriebssystems; Linux und alle übrigen ergeben Adwaita.</summary>
@@ -50,10 +49,6 @@ public static class ThemeAuswahl {
     public static Theme Erzeuge(Designsprache sprache, bool dunkel, Color akzent, string schrift, bool kontrast, Systemfarben? kontrastfarben) {
         ArgumentNullException.ThrowIfNull(schrift);
         var schluessel = new Schluessel(sprache, dunkel, akzent, schrift, kontrast, kontrastfarben);
-        if (_themes.TryGetValue(schluessel, out var theme)) return theme;
-        // Bounds the cache when inputs keep changing (e.g. an animated accent); afterwards equal inputs
-        // give a new instance once, which only costs one extra theme pass.
-        if (_themes.Count >= MaxZwischenspeicher) _themes.Clear();
         // GetOrAdd returns the stored instance, so racing threads still share one.
         return _themes.GetOrAdd(schluessel, static s => new(s.Sprache, s.Dunkel, s.Akzent, s.Schrift, s.Kontrast, s.Kontrastfarben));
     }

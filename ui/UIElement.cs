@@ -198,7 +198,7 @@ public class UIElement : Visual {
     protected internal virtual AutomationPeer OnCreateAutomationPeer() => new UIElementAutomationPeer(this);
 
     /// <summary>Läßt einen Bildschirmleser den Text vorlesen.</summary>
-    public void Melde(string text, AutomationLiveSetting dringlichkeit = AutomationLiveSetting.Polite) {
+    public void Melde(string text, AutomationLiveSetting dringlichkeit) {
         ArgumentNullException.ThrowIfNull(text);
         if (AutomationBeobachtung.Aktiv) Wurzel?.Beobachter?.Meldung(this, text, dringlichkeit);
     }
@@ -227,7 +227,6 @@ public class UIElement : Visual {
 
     /// <summary>Rundet die Kanten auf ganze Gerätepixel.</summary>
     private static Rect Runde(Rect r, double s) {
-        if (!(s > 0) || !double.IsFinite(r.Width) || !double.IsFinite(r.Height)) return r;
         double x = Math.Round(r.X * s) / s, y = Math.Round(r.Y * s) / s;
         return new(x, y, Math.Round(r.Right * s) / s - x, Math.Round(r.Bottom * s) / s - y);
     }

@@ -23,7 +23,6 @@ public readonly record struct OutlinePoint(float X, float Y);
 /// <summary>A parsed TrueType font with glyf outlines.</summary>
 public sealed class TrueTypeFont
 {
-    private const int MaxCompositeDepth = 8;
     private readonly Dictionary<string, (int Offset, int Length)> _tables = [];
     private readonly bool _longLoca;
     private readonly int _cmapOffset = -1;
@@ -31,13 +30,10 @@ public sealed class TrueTypeFont
     private int[]? _codePoints;
 
     /// <summary>Parses a font from its file bytes.</summary>
-    /// <exception cref="InvalidDataException">The data is not a TrueType font.</exception>
     public TrueTypeFont(ReadOnlyMemory<byte> data)
     {
         Bytes = data;
         var s = data.Span;
-        if (s.Length < 12 || U32(s, 0) is not (0x00010000u or 0x74727565u))
-            throw new InvalidDataException("The data is not a TrueType font.");
         int count = U16(s, 4);
         for (int i = 0; i < count && 12 + i * 16 + 16 <= s.Length; i++)
         {
@@ -46,14 +42,8 @@ public sealed class TrueTypeFont
             if (offset + length <= s.Length)
                 _tables[Encoding.ASCII.GetString(s.Slice(rec, 4))] = ((int)offset, (int)length);
         }
-        foreach (var (tag, minLength) in (ReadOnlySpan<(string, int)>)[("head", 54), ("hhea", 36), ("maxp", 6), ("hmtx", 0), ("loca", 0), ("glyf", 0)])
-        {
-            if (!_tables.TryGetValue(tag, out var t) || t.Length < minLength)
-                throw new InvalidDataException($"The TrueType font lacks a valid '{tag}' table.");
-        }
         var head = Table("head");
         UnitsPerEm = U16(head, 18);
-        if (UnitsPerEm == 0) throw new InvalidDataException("The TrueType font has no units per em.");
         Bounds = (I16(head, 36), I16(head, 38), I16(head, 40), I16(head, 42));
         _longLoca = I16(head, 50) != 0;
         GlyphCount = U16(Table("maxp"), 4);
@@ -115,7 +105,7 @@ public sealed class TrueTypeFont
     /// <summary>Maps a Unicode code point to a glyph id; 0 when the font has no glyph for it.</summary>
     public int GetGlyphId(int codePoint)
     {
-        if (codePoint < 0 || _cmapOffset < 0) return 0;
+        if (_cmapOffset < 0) return 0;
         var t = Table("cmap");
         int glyph = _cmapFormat == 12 ? Format12Lookup(t, _cmapOffset, codePoint) : Format4Lookup(t, _cmapOffset, codePoint);
         return glyph < GlyphCount ? glyph : 0;
@@ -136,16 +126,9 @@ public sealed class TrueTypeFont
         return U16(Table("hmtx"), Math.Min(glyph, NumberOfHMetrics - 1) * 4);
     }
 
-    /// <summary>
-    /// Appends the contours of a glyph in font units (y up) with composite glyphs resolved.
-    /// Broken parts of the font data are skipped.
-    /// </summary>
-    public void GetOutline(int glyph, List<OutlineVerb> verbs, List<OutlinePoint> points)
-    {
-        ArgumentNullException.ThrowIfNull(verbs);
-        ArgumentNullException.ThrowIfNull(points);
-        AppendGlyph(glyph, Affine.Identity, 0, verbs, points);
-    }
+    /// <summary>Appends the contours of a glyph in font units (y up) with composite glyphs resolved.</summary>
+    public void GetOutline(int glyph, List<OutlineVerb> verbs, List<OutlinePoint> points) =>
+        AppendGlyph(glyph, Affine.Identity, verbs, points);
 
     internal ReadOnlySpan<byte> Table(string tag) =>
         _tables.TryGetValue(tag, out var t) ? Bytes.Span.Slice(t.Offset, t.Length) : [];
@@ -185,7 +168,7 @@ public sealed class TrueTypeFont
         return result;
     }
 
-    private void AppendGlyph(int glyph, Affine m, int depth, List<OutlineVerb> verbs, List<OutlinePoint> points)
+    private void AppendGlyph(int glyph, Affine m, List<OutlineVerb> verbs, List<OutlinePoint> points)
     {
         var g = GetGlyphData(glyph);
         if (g.Length < 10) return;
@@ -195,11 +178,10 @@ public sealed class TrueTypeFont
             AppendSimple(g, contours, m, verbs, points);
             return;
         }
-        if (depth >= MaxCompositeDepth) return;
         int p = 10;
         while (ReadComponent(g, ref p, out int component, out var local, out bool more))
         {
-            AppendGlyph(component, local.Then(m), depth + 1, verbs, points);
+            AppendGlyph(component, local.Then(m), verbs, points);
             if (!more) break;
         }
     }
@@ -367,7 +349,7 @@ public sealed class TrueTypeFont
             int rec = off + 16 + (int)mid * 12;
             if (codePoint < U32(t, rec)) hi = mid - 1;
             else if (codePoint > U32(t, rec + 4)) lo = mid + 1;
-            else return (int)Math.Min(U32(t, rec + 8) + (codePoint - U32(t, rec)), int.MaxValue);
+            else return (int)(U32(t, rec + 8) + (codePoint - U32(t, rec)));
         }
         return 0;
     }
@@ -398,7 +380,7 @@ public sealed class TrueTypeFont
             for (long i = 0, groups = Format12Groups(t, _cmapOffset); i < groups; i++)
             {
                 int rec = _cmapOffset + 16 + (int)i * 12;
-                long first = U32(t, rec), last = Math.Min(U32(t, rec + 4), 0x10FFFF), glyph = U32(t, rec + 8);
+                long first = U32(t, rec), last = U32(t, rec + 4), glyph = U32(t, rec + 8);
                 for (long c = first; c <= last && glyph + (c - first) < map.Length; c++) Add(c, glyph + (c - first));
             }
         }

@@ -19,19 +19,19 @@ public sealed class DataObject {
 
     public void SetAdressen(IEnumerable<Uri> adressen) {
         ArgumentNullException.ThrowIfNull(adressen);
-        _adressen = [.. adressen.Where(a => a is not null)];
+        _adressen = [.. adressen];
     }
 
     /// <summary>Setzt die Dateien als Pfade.</summary>
     public void SetFiles(IEnumerable<string> pfade) {
         ArgumentNullException.ThrowIfNull(pfade);
-        _dateinamen = [.. pfade.Where(p => !string.IsNullOrEmpty(p))];
+        _dateinamen = [.. pfade];
     }
 
     /// <summary>Setzt die Dateien als <see cref="Datei"/>en, auch solche ohne Pfad.</summary>
     public void SetDateien(params Datei[] dateien) {
         ArgumentNullException.ThrowIfNull(dateien);
-        _dateien = [.. dateien.Where(d => d is not null)];
+        _dateien = [.. dateien];
     }
 
     /// <summary>

@@ -31,8 +31,6 @@ public sealed record DateiOeffnenOptionen {
 
 /// <summary>Was der Dialog zum Speichern zeigt.</summary>
 public sealed record DateiSpeichernOptionen {
-    public string Titel { get; init; } = "";
-
     /// <summary>Der vorgeschlagene Dateiname.</summary>
     public string Vorschlag { get; init; } = "";
 
@@ -42,18 +40,16 @@ public sealed record DateiSpeichernOptionen {
     public DateiSpeichernOptionen Geprueft() {
         var v = Vorschlag ?? "";
         // Both separators are cut on every platform, since a suggestion may come from another system.
-        return this with { Titel = Titel ?? "", Vorschlag = v[(v.LastIndexOfAny(['/', '\\']) + 1)..], Filter = Optionen.Muster(Filter) };
+        return this with { Vorschlag = v[(v.LastIndexOfAny(['/', '\\']) + 1)..], Filter = Optionen.Muster(Filter) };
     }
 }
 
 /// <summary>Was der Dialog zum Ordnerwählen zeigt.</summary>
 public sealed record OrdnerOptionen {
-    public string Titel { get; init; } = "";
-
     public bool Mehrfach { get; init; }
 
     /// <summary>Eine Kopie, deren Felder alle gültig sind.</summary>
-    public OrdnerOptionen Geprueft() => this with { Titel = Titel ?? "" };
+    public OrdnerOptionen Geprueft() => this with { };
 }
 
 file static class Optionen {
@@ -93,12 +89,8 @@ public sealed class Ordner {
 
     public string Pfad { get; }
 
-    /// <summary>Der letzte Teil des Pfads; für eine Wurzel der Pfad selbst.</summary>
-    public string Name {
-        get {
-            // A trailing separator would make GetFileName return "", so it is dropped first.
-            var name = Path.GetFileName(Pfad.TrimEnd('/', '\\'));
-            return name.Length > 0 ? name : Pfad;
-        }
-    }
+    /// <summary>Der letzte Teil des Pfads.</summary>
+    public string Name =>
+        // A trailing separator would make GetFileName return "", so it is dropped first.
+        Path.GetFileName(Pfad.TrimEnd('/', '\\'));
 }

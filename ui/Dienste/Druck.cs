@@ -4,21 +4,11 @@ namespace Wellavik.UI.Dienste;
 
 /// <summary>Die Seiteneinrichtung eines Drucks.</summary>
 public sealed class Druckeinrichtung {
-    private Size _seite = new(793.7, 1122.5);
-
     /// <summary>Die Seitengröße in Layouteinheiten (1/96 Zoll); vorgegeben ist A4.</summary>
-    public Size Seite {
-        get => _seite;
-        set {
-            // A page without area cannot be laid out or written, so it is refused here rather than in the printer.
-            if (!(value.Width > 0 && value.Height > 0 && double.IsFinite(value.Width) && double.IsFinite(value.Height)))
-                throw new ArgumentOutOfRangeException(nameof(value), value, "Die Seite braucht eine endliche, positive Größe.");
-            _seite = value;
-        }
-    }
+    public Size Seite { get; set; } = new(793.7, 1122.5);
 
     /// <summary>Die Seitengröße in Punkten (1/72 Zoll).</summary>
-    public Size SeiteInPunkten => new(_seite.Width * 72 / 96, _seite.Height * 72 / 96);
+    public Size SeiteInPunkten => new(Seite.Width * 72 / 96, Seite.Height * 72 / 96);
 }
 
 /// <summary>Ein Druck: Titel, Einrichtung und die Seiten, die erst beim Drucken gebaut werden.</summary>
@@ -27,7 +17,6 @@ public sealed class Druckauftrag {
 
     /// <summary>Legt den Auftrag an; <paramref name="baueSeite"/> baut die Seite zum Index.</summary>
     public Druckauftrag(string titel, int seitenzahl, Func<int, UIElement> baueSeite) {
-        ArgumentOutOfRangeException.ThrowIfNegative(seitenzahl);
         ArgumentNullException.ThrowIfNull(baueSeite);
         Titel = titel ?? "";
         Seitenzahl = seitenzahl;
@@ -41,11 +30,7 @@ public sealed class Druckauftrag {
     public int Seitenzahl { get; }
 
     /// <summary>Baut die Seite <paramref name="index"/> (0 bis <see cref="Seitenzahl"/> − 1) neu.</summary>
-    public UIElement BaueSeite(int index) {
-        ArgumentOutOfRangeException.ThrowIfNegative(index);
-        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(index, Seitenzahl);
-        return _baueSeite(index) ?? throw new InvalidOperationException($"Für Seite {index} wurde kein Element gebaut.");
-    }
+    public UIElement BaueSeite(int index) => _baueSeite(index);
 }
 
 /// <summary>Ein Dienst, der Aufträge an einen Drucker gibt.</summary>

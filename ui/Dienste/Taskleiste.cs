@@ -18,22 +18,15 @@ public interface ITaskleistendienst {
     IReadOnlyList<NativerMenueeintrag> Menue(TrayIcon symbol);
 }
 
-/// <summary>Ein Symbol im Infobereich des Systems mit Hinweis und Menü.</summary>
+/// <summary>Ein Symbol im Infobereich des Systems mit Menü.</summary>
 public sealed class TrayIcon {
     private ITaskleistendienst? _bei;
-    private string _hinweis = "";
 
     /// <summary>Der Dienst, dem neue Symbole übergeben werden; der Host setzt ihn.</summary>
     public static ITaskleistendienst? Dienst { get; set; }
 
     /// <summary>Das Menü, das das Symbol auf Rechtsklick zeigt.</summary>
     public Menu? Menu { get; set; }
-
-    /// <summary>Der Text beim Darüberfahren.</summary>
-    public string Hinweis {
-        get => _hinweis;
-        set => _hinweis = value ?? "";
-    }
 
     public event EventHandler? Click;
 

@@ -25,9 +25,6 @@ public sealed class BitmapSource {
     private readonly uint[] _pixel;
 
     public BitmapSource(int breite, int hoehe, uint[] pixel) {
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(breite);
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(hoehe);
-        if (pixel.Length != breite * hoehe) throw new ArgumentException("Die Pixelzahl passt nicht zur Größe.", nameof(pixel));
         PixelWidth = breite;
         PixelHeight = hoehe;
         _pixel = pixel;

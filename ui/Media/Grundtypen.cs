@@ -17,8 +17,6 @@ public readonly record struct Size(double Width, double Height);
 
 /// <summary>Ein achsenparalleles Rechteck.</summary>
 public readonly record struct Rect(double X, double Y, double Width, double Height) {
-    public Rect(Point lage, Size groesse) : this(lage.X, lage.Y, groesse.Width, groesse.Height) { }
-
     public double Left => X;
     public double Top => Y;
     public double Right => X + Width;

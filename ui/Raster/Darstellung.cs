@@ -8,7 +8,7 @@ namespace Wellavik.UI.Raster;
 /// sonst nur den Schmutzbereich der <see cref="Fensterwurzel"/>.
 /// </summary>
 public sealed class Darstellung(UIElement wurzel, Color? hintergrund) {
-    private readonly UIElement _wurzel = wurzel ?? throw new ArgumentNullException(nameof(wurzel));
+    private readonly UIElement _wurzel = wurzel;
     private PixelFlaeche? _flaeche;
     private Rasterer? _rasterer;
     private PixelRechteck[] _gezeichnet = [];

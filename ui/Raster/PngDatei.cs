@@ -9,9 +9,6 @@ public static class PngDatei {
 
     /// <summary>Schreibt die ganze Fläche als PNG-Datei in <paramref name="ziel"/>.</summary>
     public static void Schreibe(PixelFlaeche flaeche, Stream ziel) {
-        ArgumentNullException.ThrowIfNull(flaeche);
-        ArgumentNullException.ThrowIfNull(ziel);
-        if (flaeche.Gesamt.IstLeer) throw new ArgumentException("Eine PNG-Datei braucht mindestens ein Pixel.", nameof(flaeche));
         ziel.Write([137, 80, 78, 71, 13, 10, 26, 10]);
 
         var kopf = new byte[13];
@@ -43,7 +40,7 @@ public static class PngDatei {
     }
 
     private static byte Entmultipliziere(uint kanal, uint a) =>
-        a == 0 ? (byte)0 : (byte)Math.Min(255, ((kanal & 255) * 255 + a / 2) / a);
+        a == 0 ? (byte)0 : (byte)(((kanal & 255) * 255 + a / 2) / a);
 
     private static void Block(Stream ziel, ReadOnlySpan<byte> art, ReadOnlySpan<byte> daten) {
         Span<byte> kopf = stackalloc byte[8];

@@ -13,8 +13,6 @@ public static class SignalArgs {
 
     /// <summary>Beendet eine Meldung; mit der äußersten fallen alle Merkzeichen.</summary>
     public static void Verlasse() {
-        // An unbalanced Verlasse is ignored, so the depth cannot go negative and keep marks forever.
-        if (_tiefe == 0) return;
         if (--_tiefe == 0) _gemerkt = null;
     }
 

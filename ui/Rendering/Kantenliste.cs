@@ -16,13 +16,8 @@ internal sealed class Kantenliste(Matrix matrix) {
     public void Vieleck(ReadOnlySpan<Point> punkte, bool gleichrichten) {
         Span<Point> geraet = punkte.Length <= 256 ? stackalloc Point[punkte.Length] : new Point[punkte.Length];
         int n = 0;
-        foreach (var p in punkte) {
-            var q = matrix.Transform(p);
-            // Points that overflowed or were never finite would poison every crossing of the row.
-            if (double.IsFinite(q.X) && double.IsFinite(q.Y)) geraet[n++] = q;
-        }
+        foreach (var p in punkte) geraet[n++] = matrix.Transform(p);
         if (n < 3) return;
-        geraet = geraet[..n];
         int richtung = 1;
         if (gleichrichten) {
             double flaeche = 0;

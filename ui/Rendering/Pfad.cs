@@ -20,10 +20,6 @@ internal static class Pfad {
             if (j + anzahl > punkte.Length) break;
             var teil = punkte.Slice(j, anzahl);
             j += anzahl;
-            // A step with a non-finite point is dropped whole; the pen stays where it was.
-            bool endlich = true;
-            foreach (var p in teil) endlich &= double.IsFinite(p.X) && double.IsFinite(p.Y);
-            if (!endlich) continue;
             if (verb == PathVerb.Move) {
                 Beende(false);
                 anfang = stift = teil[0];
@@ -44,7 +40,7 @@ internal static class Pfad {
                 // The chord error of n even steps is at most 3/4 of the largest second difference over n².
                 double d = 0.75 * Math.Max(double.Hypot(a.X - 2 * c1.X + c2.X, a.Y - 2 * c1.Y + c2.Y),
                     double.Hypot(c1.X - 2 * c2.X + e.X, c1.Y - 2 * c2.Y + e.Y));
-                int n = d > 0 ? (int)Math.Clamp(Math.Ceiling(Math.Sqrt(d / toleranz)), 1, 500) : 1;
+                int n = d > 0 ? (int)Math.Ceiling(Math.Sqrt(d / toleranz)) : 1;
                 for (int i = 1; i <= n; i++) {
                     double t = (double)i / n, u = 1 - t;
                     Point p = new(u * u * u * a.X + 3 * u * t * (u * c1.X + t * c2.X) + t * t * t * e.X,

@@ -15,10 +15,10 @@ internal static class Pinselfarbe {
         }
         if (pinsel is not GradientBrush { Stops.Count: > 0 } verlauf) return null;
         // A stable sort keeps stops with equal offsets in their given order, as a hard edge.
-        var halte = verlauf.Stops.Select(h => h with { Offset = double.IsNaN(h.Offset) ? 0 : Math.Clamp(h.Offset, 0, 1) })
+        var halte = verlauf.Stops.Select(h => h with { Offset = Math.Clamp(h.Offset, 0, 1) })
             .OrderBy(h => h.Offset).ToArray();
         Func<Point, double> stelle = verlauf switch {
-            LinearGradientBrush { StartPoint: var s, EndPoint: var e } when Quadrat(e.X - s.X, e.Y - s.Y) is > 0 and var q && double.IsFinite(q) =>
+            LinearGradientBrush { StartPoint: var s, EndPoint: var e } when Quadrat(e.X - s.X, e.Y - s.Y) is > 0 and var q =>
                 p => ((p.X - s.X) * (e.X - s.X) + (p.Y - s.Y) * (e.Y - s.Y)) / q,
             RadialGradientBrush { RadiusX: > 0, RadiusY: > 0 } r =>
                 p => double.Hypot((p.X - r.Center.X) / r.RadiusX, (p.Y - r.Center.Y) / r.RadiusY),

@@ -13,7 +13,6 @@ public sealed class Rasterer {
     private readonly PixelFlaeche _ziel;
 
     public Rasterer(PixelFlaeche ziel) {
-        ArgumentNullException.ThrowIfNull(ziel);
         _ziel = ziel;
     }
 
@@ -36,7 +35,6 @@ public sealed class Rasterer {
     /// Nur Pixel in <paramref name="bereich"/> werden berührt.
     /// </summary>
     public void Zeichne(DrawingList liste, Matrix basis, PixelRechteck bereich) {
-        ArgumentNullException.ThrowIfNull(liste);
         var z = new Zustand(basis, new(bereich.Schnitt(_ziel.Gesamt), null), new(_ziel.Pixel, _ziel.Gesamt));
         // Each entry is the state before its push; a group also keeps the opacity it is laid down with.
         Stack<(Zustand Vorher, double? Deckkraft)> stapel = [];
@@ -54,7 +52,7 @@ public sealed class Rasterer {
                     z = z with { Ausschnitt = Schneide(z, a.Geometrie) };
                     break;
                 case SchiebeDeckkraft d:
-                    double deckkraft = double.IsNaN(d.Deckkraft) ? 0 : Math.Clamp(d.Deckkraft, 0, 1);
+                    double deckkraft = Math.Clamp(d.Deckkraft, 0, 1);
                     var r = z.Ausschnitt.Rahmen;
                     // An opaque group looks the same drawn straight through, and an invisible one need not be drawn.
                     stapel.Push((z, deckkraft is > 0 and < 1 ? deckkraft : null));
@@ -82,7 +80,7 @@ public sealed class Rasterer {
         if (z.Ausschnitt.Rahmen.IstLeer || z.Matrix.Umgekehrt() is not { } umkehr) return;
         var zuege = Pfad.Zerlege(geometrie, Toleranz / Massstab(z.Matrix));
         if (pinsel is not null && Pinselfarbe.Fuer(pinsel, umkehr) is { } fuellung) Male(z, Spannen(z, zuege, geometrie.FillRule), fuellung);
-        if (stift is { Thickness: > 0 and < double.PositiveInfinity } && Pinselfarbe.Fuer(stift.Brush, umkehr) is { } strichfarbe) {
+        if (stift is { Thickness: > 0 } && Pinselfarbe.Fuer(stift.Brush, umkehr) is { } strichfarbe) {
             var kanten = new Kantenliste(z.Matrix);
             Strich.Baue(zuege, stift, Massstab(z.Matrix), kanten);
             Male(z, kanten.Spannen(FillRule.NonZero, z.Ausschnitt.Rahmen), strichfarbe);
@@ -132,9 +130,9 @@ public sealed class Rasterer {
             for (int x = x0; x < x1; x++) {
                 if (!z.Ausschnitt.Enthaelt(x, y)) continue;
                 int i = z.Ebene.Index(x, y);
-                // Source over, premultiplied; the clamp guards against image pixels whose colour exceeds their alpha.
+                // Source over, premultiplied.
                 uint q = quelle(x + 0.5, y + 0.5), k = 255 - (q >> 24), unten = z.Ebene.Pixel[i], e = 0;
-                for (int s = 0; s < 32; s += 8) e |= Math.Min(255, (q >> s & 255) + Pinselfarbe.Mal(unten >> s & 255, k)) << s;
+                for (int s = 0; s < 32; s += 8) e |= ((q >> s & 255) + Pinselfarbe.Mal(unten >> s & 255, k)) << s;
                 z.Ebene.Pixel[i] = e;
             }
         }
@@ -148,7 +146,7 @@ public sealed class Rasterer {
         List<OutlinePoint> glyphPunkte = [];
         // Font units point up, user coordinates down.
         double k = t.Groesse / t.Schrift.UnitsPerEm;
-        for (int i = 0; i < Math.Min(t.Glyphen.Length, t.Ursprung.Length); i++) {
+        for (int i = 0; i < t.Glyphen.Length; i++) {
             glyphVerben.Clear();
             glyphPunkte.Clear();
             t.Schrift.GetOutline(t.Glyphen[i], glyphVerben, glyphPunkte);

@@ -7,9 +7,6 @@ namespace Wellavik.UI.Rendering;
 /// Alle Stücke laufen gleich um, so deckt ihre Vereinigung nach NonZero jedes Pixel genau einmal.
 /// </summary>
 internal sealed class Strich(Pen stift, double h, int teile, Kantenliste kanten) {
-    // Beyond this many dashes on one path the pattern is too fine to see, and the path is drawn solid.
-    private const int MeisteStriche = 100_000;
-
     /// <summary>Fügt die Fläche des Strichs um <paramref name="zuege"/> zu <paramref name="kanten"/> hinzu.</summary>
     public static void Baue(List<Linienzug> zuege, Pen stift, double massstab, Kantenliste kanten) {
         double h = stift.Thickness / 2, r = h * massstab;
@@ -25,8 +22,8 @@ internal sealed class Strich(Pen stift, double h, int teile, Kantenliste kanten)
         double[] muster = eingabe.Length % 2 == 1 ? [.. eingabe, .. eingabe] : [.. eingabe];
         for (int i = 0; i < muster.Length; i++) muster[i] *= stift.Thickness;
         double summe = muster.Sum();
-        if (muster.Length == 0 || muster.Any(m => !(m >= 0)) || !(summe > 0 && double.IsFinite(summe))) return zuege;
-        double versatz = ((double.IsFinite(stift.DashOffset) ? stift.DashOffset : 0) * stift.Thickness % summe + summe) % summe;
+        if (muster.Length == 0 || !(summe > 0)) return zuege;
+        double versatz = (stift.DashOffset * stift.Thickness % summe + summe) % summe;
 
         List<Linienzug> striche = [];
         foreach (var zug in zuege) {
@@ -54,7 +51,6 @@ internal sealed class Strich(Pen stift, double h, int teile, Kantenliste kanten)
                         strich = null;
                     }
                     k = (k + 1) % muster.Length;
-                    if (striche.Count + stuecke.Count > MeisteStriche) return zuege;
                 }
                 rest -= l - pos;
                 strich?.Add(p[i]);

@@ -3,8 +3,8 @@ using Wellavik.UI.Media;
 
 namespace Wellavik.UI.Text;
 
-/// <summary>Eine gesetzte Zeile: Glyphen, ihre Grundlinienpunkte und die Breite.</summary>
-public sealed record Textzeile(int[] Glyphen, Point[] Ursprung, double Breite);
+/// <summary>Eine gesetzte Zeile: Glyphen und ihre Grundlinienpunkte.</summary>
+public sealed record Textzeile(int[] Glyphen, Point[] Ursprung);
 
 /// <summary>Setzt Text mit einer Schrift: Zeichen über die Zeichentabelle zu Glyphen, Schritt für Schritt über die Vorschübe.</summary>
 public static class Textsatz {
@@ -21,7 +21,7 @@ public static class Textsatz {
             ursprung.Add(new(x, grundlinie.Y));
             x += schrift.GetAdvanceWidth(g) * mass;
         }
-        return new([.. glyphen], [.. ursprung], x - grundlinie.X);
+        return new([.. glyphen], [.. ursprung]);
     }
 
     /// <summary>Zeichnet eine Zeile, deren Oberkante bei <paramref name="oben"/> liegt.</summary>

@@ -24,11 +24,8 @@ public sealed class Dispatcher : IDisposable {
     /// <summary>Wird gesetzt, sobald ein Auftrag eingereiht wird.</summary>
     public WaitHandle Signal => _signal;
 
-    /// <summary>Legt den Verteiler dieses Fadens an; hat der Faden schon einen, wirft der Aufruf.</summary>
-    public static Dispatcher Erzeuge() {
-        if (_aktuell is not null) throw new InvalidOperationException("Dieser Faden hat schon einen Verteiler.");
-        return _aktuell = new Dispatcher();
-    }
+    /// <summary>Legt den Verteiler dieses Fadens an.</summary>
+    public static Dispatcher Erzeuge() => _aktuell = new Dispatcher();
 
     /// <summary>Reiht einen Auftrag ein.</summary>
     public void Post(DispatcherPrioritaet prioritaet, Action aufgabe) {
@@ -40,7 +37,6 @@ public sealed class Dispatcher : IDisposable {
     /// <summary>Reiht einen Auftrag mit seinem Zustand ein.</summary>
     public void Post(DispatcherPrioritaet prioritaet, Action<object?> aufgabe, object? zustand) {
         ArgumentNullException.ThrowIfNull(aufgabe);
-        ArgumentOutOfRangeException.ThrowIfGreaterThan((uint)prioritaet, (uint)DispatcherPrioritaet.Eingabe, nameof(prioritaet));
         lock (_sperre) {
             ObjectDisposedException.ThrowIf(_entsorgt, this);
             _schlangen[(int)prioritaet].Enqueue(new(_naechste++, aufgabe, zustand));
@@ -78,7 +74,7 @@ public sealed class Dispatcher : IDisposable {
         lock (_sperre) {
             // A sequence number below the limit marks a job queued before this call started, so a
             // nested Abarbeiten cannot make the outer one run newer jobs.
-            for (int p = _schlangen.Length - 1; p >= Math.Max(0, (int)mindestens); p--)
+            for (int p = _schlangen.Length - 1; p >= (int)mindestens; p--)
                 if (_schlangen[p].TryPeek(out var a) && a.Nummer < grenze) return _schlangen[p].Dequeue();
             return null;
         }

@@ -24,19 +24,16 @@ public static class FontEmbedder
 
     /// <summary>
     /// Creates Type0 font, CIDFontType2, font descriptor, font file and ToUnicode CMap as objects
-    /// <paramref name="firstObjectNumber"/> … +4. Character codes equal glyph ids; glyph ids outside the font are ignored.
+    /// <paramref name="firstObjectNumber"/> … +4. Character codes equal glyph ids.
     /// </summary>
     /// <param name="font">The font to embed.</param>
-    /// <param name="glyphs">Used glyph ids (0 is always included).</param>
+    /// <param name="glyphs">Used glyph ids, 0 among them.</param>
     /// <param name="firstObjectNumber">Number of the first object to create.</param>
     /// <param name="subset">Embed only the used glyph outlines (with a subset tag in the font name).</param>
     /// <param name="fontName">PostScript name; null uses the family name without spaces.</param>
     public static FontEmbedResult Embed(TrueTypeFont font, SortedSet<int> glyphs, int firstObjectNumber, bool subset, string? fontName)
     {
-        ArgumentNullException.ThrowIfNull(font);
-        ArgumentNullException.ThrowIfNull(glyphs);
-        ArgumentOutOfRangeException.ThrowIfLessThan(firstObjectNumber, 1);
-        int[] used = [.. glyphs.Where(g => (uint)g < (uint)font.GlyphCount).Append(0).Distinct().Order()];
+        int[] used = [.. glyphs];
 
         string name = fontName ?? font.FamilyName.Replace(" ", "", StringComparison.Ordinal);
         if (subset) name = SubsetTag(used) + "+" + name;
@@ -128,7 +125,7 @@ public static class FontEmbedder
         foreach (int glyph in used)
         {
             int codePoint = font.GetCodePoint(glyph);
-            if (codePoint < 0 || !Rune.IsValid(codePoint)) continue;
+            if (codePoint < 0) continue;
             var utf16 = Encoding.BigEndianUnicode.GetBytes(new Rune(codePoint).ToString());
             entries.Add(string.Create(CultureInfo.InvariantCulture, $"<{glyph:X4}> <{Convert.ToHexString(utf16)}>"));
         }

@@ -16,12 +16,11 @@ internal static class TrueTypeSubsetter
     public static byte[] Subset(TrueTypeFont font, IEnumerable<int> glyphs)
     {
         var keep = new HashSet<int>();
-        var pending = new Stack<int>([0, .. glyphs.Where(g => (uint)g < (uint)font.GlyphCount)]);
+        var pending = new Stack<int>(glyphs);
         while (pending.TryPop(out int glyph))
         {
             if (!keep.Add(glyph)) continue;
-            foreach (int component in font.GetComponents(glyph))
-                if ((uint)component < (uint)font.GlyphCount) pending.Push(component);
+            foreach (int component in font.GetComponents(glyph)) pending.Push(component);
         }
 
         int count = keep.Max() + 1;

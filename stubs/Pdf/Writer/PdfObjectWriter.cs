@@ -16,13 +16,12 @@ public static class PdfObjectWriter
     /// </summary>
     public static byte[] ToBytes(PdfObject obj)
     {
-        ArgumentNullException.ThrowIfNull(obj);
         var output = new MemoryStream();
         if (obj is PdfStream stream)
         {
             var dictionary = new PdfDictionary();
             foreach (var (key, value) in stream.Dictionary)
-                if (key != "Length") dictionary[key] = value;
+                dictionary[key] = value;
             dictionary["Length"] = new PdfNumber(stream.Data.Length);
             Write(output, dictionary);
             Text(output, "\nstream\n");
@@ -44,13 +43,13 @@ public static class PdfObjectWriter
                 WriteName(output, name.Value);
                 break;
             case PdfNumber number:
-                Text(output, FormatNumber(number));
+                Text(output, number.Value.ToString(CultureInfo.InvariantCulture));
                 break;
             case PdfString text:
                 WriteString(output, text);
                 break;
             case PdfReference reference:
-                Text(output, string.Create(CultureInfo.InvariantCulture, $"{reference.Id.Number} {reference.Id.Generation} R"));
+                Text(output, string.Create(CultureInfo.InvariantCulture, $"{reference.Id.Number} 0 R"));
                 break;
             case PdfArray array:
                 output.WriteByte((byte)'[');
@@ -72,19 +71,7 @@ public static class PdfObjectWriter
                 }
                 Text(output, " >>");
                 break;
-            case PdfStream:
-                throw new ArgumentException("A stream can only be written as an indirect object of its own.", nameof(obj));
-            default:
-                throw new ArgumentException($"Unknown PDF object type {obj.GetType().Name}.", nameof(obj));
         }
-    }
-
-    private static string FormatNumber(PdfNumber number)
-    {
-        if (number.IsInteger) return ((long)number.Value).ToString(CultureInfo.InvariantCulture);
-        if (!double.IsFinite(number.Value)) return "0";
-        string text = Math.Round(number.Value, 4).ToString("0.####", CultureInfo.InvariantCulture);
-        return text == "-0" ? "0" : text;
     }
 
     private static void WriteName(MemoryStream output, string name)
@@ -99,11 +86,6 @@ public static class PdfObjectWriter
 
     private static void WriteString(MemoryStream output, PdfString text)
     {
-        if (text.IsHex)
-        {
-            Text(output, $"<{Convert.ToHexString(text.Bytes)}>");
-            return;
-        }
         output.WriteByte((byte)'(');
         foreach (byte b in text.Bytes)
         {

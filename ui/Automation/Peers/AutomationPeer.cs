@@ -10,10 +10,7 @@ public abstract class AutomationPeer {
     protected AutomationPeer(UIElement owner) {
         ArgumentNullException.ThrowIfNull(owner);
         Owner = owner;
-        // Zero means "no node" to hosts, so it is skipped even after the counter wraps.
-        int id;
-        do id = Interlocked.Increment(ref _zaehler); while (id == 0);
-        Id = id;
+        Id = Interlocked.Increment(ref _zaehler);
     }
 
     /// <summary>Die Kennung des Peers; eindeutig und nie 0.</summary>

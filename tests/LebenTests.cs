@@ -14,7 +14,16 @@ public class LebenTests
         host.Lebenszyklus.PhaseGeaendert += phasen.Add;
         host.MeldePhase(Lebensphase.Vordergrund);
         f.Takt();
-        Assert.NotNull(f.Bild);
+        var bild = f.Bild;
+        Assert.NotNull(bild);
+
+        // Memory pressure reaches the app; a visible window only trims and keeps its picture.
+        Speicherdruck? druck = null;
+        host.Lebenszyklus.Speicherwarnung += d => druck = d;
+        host.MeldeSpeicher(Speicherdruck.Kritisch);
+        Assert.Equal(Speicherdruck.Kritisch, druck);
+        Assert.False(f.Takt());
+        Assert.Same(bild, f.Bild);
 
         host.MeldePhase(Lebensphase.Hintergrund);
         Assert.Equal([Lebensphase.Vordergrund, Lebensphase.Inaktiv, Lebensphase.Hintergrund], phasen);

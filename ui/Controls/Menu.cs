@@ -103,15 +103,4 @@ public class MenuItem : UIElement {
 }
 
 /// <summary>Ein Trennstrich zwischen Einträgen eines Menüs.</summary>
-public class Separator : UIElement {
-    private static readonly SolidColorBrush Strich = new(Color.FromArgb(0x40, 0, 0, 0));
-
-    protected override Size MeasureOverride(Size verfuegbar) => new(1, 1);
-
-    protected override void OnRender(DrawingContext ctx) {
-        // Zero bounds alone would not stop drawing, so a menu in the system bar is checked here.
-        for (Visual? v = this; v is not null; v = v.VisualParent)
-            if (v is Menu { ImSystem: true }) return;
-        ctx.DrawRectangle(Strich, null, new(0, 0, Bounds.Width, Bounds.Height));
-    }
-}
+public class Separator : UIElement;

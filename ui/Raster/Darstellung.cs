@@ -11,7 +11,6 @@ public sealed class Darstellung(UIElement wurzel, Color? hintergrund) {
     private readonly UIElement _wurzel = wurzel;
     private PixelFlaeche? _flaeche;
     private Rasterer? _rasterer;
-    private PixelRechteck[] _gezeichnet = [];
 
     /// <summary>Die gezeichnete Fläche.</summary>
     public PixelFlaeche Flaeche => _flaeche ?? throw new InvalidOperationException("Es wurde noch nichts gezeichnet.");
@@ -46,8 +45,7 @@ public sealed class Darstellung(UIElement wurzel, Color? hintergrund) {
         var ctx = new DrawingContext();
         _wurzel.Zeichne(ctx);
         (_rasterer ??= new Rasterer(_flaeche)).Zeichne(ctx.Close(), Matrix.Skalierung(skalierung, skalierung), bereich);
-        _gezeichnet = [bereich];
-        return _gezeichnet;
+        return new[] { bereich };
     }
 
     /// <summary>Gibt die Fläche frei; das nächste Bild zeichnet alles.</summary>

@@ -210,6 +210,27 @@ public class DiensteTests
     }
 
     [Fact]
+    public void EntsorgteSystemansichtVerlaesstDieListe()
+    {
+        var weg = new Flaeche(Rot) { Width = 50 };
+        var bleibt = new Flaeche(Rot) { Margin = new Thickness(100, 0, 0, 0) };
+        var zeile = new Flaeche(Rot);
+        zeile.FuegeHinzu(weg);
+        zeile.FuegeHinzu(bleibt);
+        var (f, _, d) = Oeffne(zeile);
+        var web = d.ErzeugeSystemansicht(weg, Systemansichtsart.Web)!;
+        var medien = d.ErzeugeSystemansicht(bleibt, Systemansichtsart.Medien)!;
+        f.TakteBisRuhe();
+
+        // The app is done with the web view: it removes its element and disposes the view.
+        zeile.Entferne(weg);
+        web.Dispose();
+        bleibt.Margin = new Thickness(120, 0, 0, 0);
+        f.TakteBisRuhe();
+        Assert.Equal(new Rect(120, 0, 80, 100), medien.Lage);
+    }
+
+    [Fact]
     public async Task WebansichtNavigiertUndSpricht()
     {
         var e = new Flaeche(Rot);

@@ -141,6 +141,25 @@ public class EingabeTests
     }
 
     [Fact]
+    public void TastaturNachDemFokusHebtDasFeld()
+    {
+        var (zeile, _, rechts) = Zeile();
+        rechts.Margin = new(100, 70, 0, 0);
+        rechts.Texteingabe = new(true);
+        var (_, _, f, _) = Aufbau.Oeffne(zeile);
+        f.Takt();
+
+        // The host reports the keyboard only after the focus moved into the field, as real hosts do.
+        f.Klicke(new(150, 85));
+        f.SetzeEinzuege(default, new Thickness(0, 0, 0, 80));
+        f.Takt();
+        Assert.Equal(20, Unterkante(rechts));
+        f.SetzeEinzuege(default, default);
+        f.Takt();
+        Assert.Equal(100, Unterkante(rechts));
+    }
+
+    [Fact]
     public void TexteingabeRegeln()
     {
         var (zeile, links, rechts) = Zeile();

@@ -82,6 +82,17 @@ public class LebenTests
     }
 
     [Fact]
+    public void ThemeNenntDieSpracheDesHinweises()
+    {
+        var (host, _, _, window) = Aufbau.Oeffne(new Flaeche(default));
+        var folge = Themefolge.Verbinde(host, window);
+        folge.Sprache = Designsprache.Material;
+        Assert.Equal(Designsprache.Material, window.Theme!.Sprache);
+        folge.Sprache = Designsprache.Fluent;
+        Assert.Equal(Designsprache.Fluent, window.Theme.Sprache);
+    }
+
+    [Fact]
     public void InhaltLiegtInnerhalbDerSicherenEinzuege()
     {
         var inhalt = new Flaeche(Color.FromRgb(255, 0, 0));

@@ -48,8 +48,9 @@ public sealed class Fensterwurzel : UIElement {
         _sicher = sicher;
         Tastatur = tastatur;
         InvalidateMeasure();
-        // A lifted content is re-checked, so it drops back once the keyboard is gone.
-        if (_hebung != 0) ZeigeFokus();
+        // A lifted content is re-checked, so it drops back once the keyboard is gone; a keyboard that
+        // comes after the focus lifts a focused text field as one that came before it does.
+        if (_hebung != 0 || (Tastatur != default && Eingabe?.Fokus?.Texteingabe.Aktiv == true)) ZeigeFokus();
     }
 
     /// <summary>Hebt den Inhalt, bis das fokussierte Element über der Tastatur steht; paßt es, steht er wieder an seinem Platz.</summary>

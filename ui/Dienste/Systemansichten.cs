@@ -36,6 +36,9 @@ public interface ISystemansicht : IDisposable {
     /// <summary>Ob die Ansicht gezeigt wird.</summary>
     bool Gezeigt { get; }
 
+    /// <summary>Ob die Ansicht schon freigegeben ist.</summary>
+    bool Entsorgt { get; }
+
     /// <summary>Setzt Lage, sichtbaren Teil und ob die Ansicht gezeigt wird.</summary>
     void SetzeLage(Rect lage, Rect sichtbar, bool zeigen);
 }

@@ -148,6 +148,8 @@ public sealed class EingabeVerwaltung {
         var fenster = new Rect(0, 0, _wurzel.Bounds.Width, _wurzel.Bounds.Height);
         for (int i = 0; i < _ansichten.Count; i++) {
             var (element, ansicht, alteLage, altSichtbar, altGezeigt) = _ansichten[i];
+            // A view the app disposed itself leaves the list, so it is never moved again.
+            if (ansicht.Entsorgt) { _ansichten.RemoveAt(i--); continue; }
             var lage = Visual.Transformiere(new(0, 0, element.Bounds.Width, element.Bounds.Height), element.LokalZuWurzel);
             var sichtbar = lage.Intersect(fenster);
             bool gezeigt = element.Wurzel == _wurzel && IstSichtbar(element) && !sichtbar.IsEmpty;

@@ -11,7 +11,8 @@ public sealed record Systemfarben(Color Fenster, Color Text, Color Hervorhebung,
 
 /// <summary>Ein Design; gleiche Eingaben ergeben über <see cref="ThemeAuswahl.Erzeuge"/> dieselbe Instanz.</summary>
 public sealed class Theme {
-    internal Theme(bool dunkel, Color akzent, string schrift, bool kontrast, Systemfarben? kontrastfarben) {
+    internal Theme(Designsprache sprache, bool dunkel, Color akzent, string schrift, bool kontrast, Systemfarben? kontrastfarben) {
+        Sprache = sprache;
         Dunkel = dunkel;
         Akzent = akzent;
         Schrift = schrift;
@@ -21,6 +22,9 @@ public sealed class Theme {
 
     /// <summary>Das Design ohne Vorgaben: die Sprache der Plattform, hell, ohne hohen Kontrast.</summary>
     public static Theme Vorgabe { get; } = ThemeAuswahl.Erzeuge(ThemeAuswahl.Erkenne(), false, Color.FromRgb(0, 120, 212), "Segoe UI", false, null);
+
+    /// <summary>Die Designsprache, für die das Design angelegt ist.</summary>
+    public Designsprache Sprache { get; }
 
     public bool Dunkel { get; }
     public Color Akzent { get; }
@@ -48,7 +52,7 @@ public static class ThemeAuswahl {
         ArgumentNullException.ThrowIfNull(schrift);
         var schluessel = new Schluessel(sprache, dunkel, akzent, schrift, kontrast, kontrastfarben);
         // GetOrAdd returns the stored instance, so racing threads still share one.
-        return _themes.GetOrAdd(schluessel, static s => new(s.Dunkel, s.Akzent, s.Schrift, s.Kontrast, s.Kontrastfarben));
+        return _themes.GetOrAdd(schluessel, static s => new(s.Sprache, s.Dunkel, s.Akzent, s.Schrift, s.Kontrast, s.Kontrastfarben));
     }
 
     private readonly record struct Schluessel(Designsprache Sprache, bool Dunkel, Color Akzent, string Schrift, bool Kontrast, Systemfarben? Kontrastfarben);

@@ -144,6 +144,7 @@ public sealed class Fensterbindung : IDisposable {
                 (_fenster as Dienste.IMenueleiste)?.SetzeMenue(null);
             }
             Fensterwurzel.LoeseInhalt();
+            Darstellung.GibFrei();
         }
     }
 

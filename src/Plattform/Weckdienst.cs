@@ -49,9 +49,9 @@ public sealed class Weckdienst : IDisposable
         Interlocked.Increment(ref _aufraeumungen);
         _ende.Set();
         // vom Faden selbst aus nicht jointen — der endet gleich
-        if (Environment.CurrentManagedThreadId == _faden.ManagedThreadId) return;
-        _faden.Join();
-        // The event is disposed only after the join, so the loop can no longer be waiting on it.
+        if (Environment.CurrentManagedThreadId != _faden.ManagedThreadId) _faden.Join();
+        // The event is disposed only after the join, or on the service thread itself, which sees
+        // _beendet before it waits again, so the loop can no longer be waiting on it.
         _ende.Dispose();
     }
 

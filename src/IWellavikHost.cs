@@ -8,7 +8,6 @@ using Wellavik.UI.Raster;
 
 namespace Wellavik.UI.Hosts;
 
-#region IWellavikHost
 /// <summary>Der Hostvertrag stellt der Anwendung einen Betriebssystem-Stammhost bereit.</summary>
 public interface IWellavikHost : IFensterHost
 {
@@ -117,25 +116,3 @@ public sealed record FensterOptionen(string Titel = "", double Breite = 800d, do
         return Math.Clamp(wert, min, max);
     }
 }
-#endregion IWellavikHost
-
-#region IHostLage
-/// <summary>Optionale Lage eines Hostfensters.</summary>
-public interface IHostLage
-{
-    /// <summary>Die vom Betriebssystem gemeldete Außenlage.</summary>
-    public Point Lage { get; }
-
-    /// <summary>Setzt die logische Außenkoordinate.</summary>
-    public void SetzeLage(Point lage);
-
-    /// <summary>Ein Host ohne kontrollierbare Betriebssystemlage muss `false` liefern.</summary>
-    public bool KannLage => true;
-}
-#endregion IHostLage
-
-#region FensterAenderung
-
-/// <summary>Meldung einer Fensteränderung mit Größe und Skalierung.</summary>
-public readonly record struct FensterAenderung(FensterAenderungsArt Art, Size Groesse, double Skalierung);
-#endregion FensterAenderung

@@ -86,7 +86,7 @@ public sealed class Zustandsspeicher
         var daten = new byte[Bytes];
         Kennung.CopyTo(daten, 0);
         BinaryPrimitives.WriteUInt16LittleEndian(daten.AsSpan(4), (ushort)schluessel.Count);
-        var o = 6;
+        var o = Kopf;
         foreach (var s in schluessel)
         {
             var sb = Strikt.GetBytes(s.AsSpan(), daten.AsSpan(o + 2));
@@ -111,11 +111,11 @@ public sealed class Zustandsspeicher
 
     private bool Fuelle(ReadOnlySpan<byte> daten)
     {
-        if (daten.Length < 6 || daten.Length > MaxBytes
+        if (daten.Length < Kopf || daten.Length > MaxBytes
             || !daten[..4].SequenceEqual(Kennung)) return false;
         var anzahl = BinaryPrimitives.ReadUInt16LittleEndian(daten[4..]);
         if (anzahl > MaxEintraege) return false;
-        var rest = daten[6..];
+        var rest = daten[Kopf..];
         // Die Schlüssel müssen streng aufsteigend geordnet sein; so trägt ein gelesenes Archiv
         // keinen Schlüssel doppelt.
         string? vorher = null;
@@ -176,5 +176,5 @@ public sealed class Zustandsspeicher
     /// <summary>
     /// Starts at the header size, which is also the size of an empty archive.
     /// </summary>
-    public int Bytes { get; private set; } = 6;
+    public int Bytes { get; private set; } = Kopf;
 }

@@ -43,9 +43,9 @@ public sealed class BarriereStand
 
             // Checked after adding, so at most 10000 nodes including the root are accepted; the
             // 10001st throws.
-            if (mengen.Count > 10000)
+            if (mengen.Count > Barrierebaum.MaxKnoten)
             {
-                throw new ArgumentException($"Mehr als {10000} Knoten.", nameof(weitere));
+                throw new ArgumentException($"Mehr als {Barrierebaum.MaxKnoten} Knoten.", nameof(weitere));
             }
         }
 
@@ -81,7 +81,7 @@ public sealed class BarriereStand
         // Descends from the root one level per pass; depth is capped at 256 so a cycle in child
         // ids cannot loop forever.
         BarriereKnoten aktueller = Wurzel;
-        for (int tiefe = 0; tiefe < 256; tiefe++)
+        for (int tiefe = 0; tiefe < Barrierebaum.MaxTiefe; tiefe++)
         {
             BarriereKnoten? treffer = null;
             // Later children win on overlap, because the last matching child is kept, matching

@@ -968,12 +968,12 @@ public sealed class Barrierebaum : IAutomationsBeobachter
             // Children are compared in order, so a pure reordering also counts as a change.
             if (!jetzt.Kinder.SequenceEqual(vorher.Kinder))
                 _ereignisse.Add(new BarriereEreignis(BarriereEreignisArt.KinderGeaendert, id, BarriereEigenschaft.Keine));
-            var unterschiede = jetzt.Unterschiede(vorher) & (BarriereEigenschaft)0xFBFF;
+            var unterschiede = jetzt.Unterschiede(vorher) & ~BarriereEigenschaft.Rechteck;
             if (unterschiede != 0)
             {
                 _ereignisse.Add(new BarriereEreignis(BarriereEreignisArt.EigenschaftGeaendert, id, unterschiede));
                 if (jetzt.Live != AutomationLiveSetting.Off && (unterschiede & (BarriereEigenschaft.Name | BarriereEigenschaft.Wert)) != 0)
-                    _ereignisse.Add(new BarriereEreignis((BarriereEreignisArt)5, id, unterschiede, jetzt.Wert.Length > 0 ? jetzt.Wert : jetzt.Name, jetzt.Live));
+                    _ereignisse.Add(new BarriereEreignis(BarriereEreignisArt.LiveGeaendert, id, unterschiede, jetzt.Wert.Length > 0 ? jetzt.Wert : jetzt.Name, jetzt.Live));
             }
         }
         // Focus is reported only when it moves to a node. Losing focus entirely sends no event.

@@ -34,7 +34,7 @@ public static class Seitenraster
     ArgumentNullException.ThrowIfNull(auftrag);
     var baum = auftrag.BaueSeite(index);
     // Maßstab 300/96.
-    ((UIElement)baum).Skalierung = 300.0 / 96.0;
+    ((UIElement)baum).Skalierung = StandardDpi / 96.0;
     LayoutManager.Aktualisiere(baum, auftrag.Einrichtung.Seite);
 
     var ctx = new Media.DrawingContext();

@@ -43,7 +43,7 @@ public static unsafe class Textumwandlung
 
     /// <summary>Nullterminiertes UTF-8 (wie von GLFW/Pango gereicht) in ein Text lesen.</summary>
     /// <remarks>Mit <c>maxBytes</c> gedeckelt.</remarks>
-    public static string AusUtf8Zeiger(byte* zeiger, int maxBytes = 65536)
+    public static string AusUtf8Zeiger(byte* zeiger, int maxBytes = MaxBytes)
     {
         if (zeiger == null || maxBytes <= 0) return "";
         // The span length comes from Laenge, so reading stops at the first zero byte or after

@@ -280,10 +280,9 @@ public sealed class Fensterbindung : IDisposable {
             Eingabe.FuehreSystemansichtenNach();
         } finally { _imBild = false; }
         if (!vorher) PruefeSystemmenue(); // War die Messung vor dem Bild ungültig, das Systemmenü neu prüfen.
-        var b = _barriere;
-        if (b is not null && b.IstAktiv) {
-            if (zeichnen) b.MarkiereGezeichnet();
-            b.Aktualisiere();
+        if (_barriere is { IstAktiv: true } barriere) {
+            if (zeichnen) barriere.MarkiereGezeichnet();
+            barriere.Aktualisiere();
         }
         // A valid layout resets both the counter and the report, so a later loop is reported
         // again.

@@ -479,7 +479,7 @@ public sealed class Barrierebaum : IAutomationsBeobachter
     /// Example: 2.7 becomes 2, and -1 or NaN becomes NoAmount.
     /// </summary>
     private static ScrollAmount Menge(double wert) =>
-        double.IsFinite(wert) && wert >= 0 && wert <= 4 ? (ScrollAmount)(byte)wert : ScrollAmount.NoAmount;
+        double.IsFinite(wert) && wert >= 0 && wert <= 4 ? (ScrollAmount)wert : ScrollAmount.NoAmount;
 
     /// <summary>
     /// Non-finite and negative values become 0, and large ones are capped. Example: 3e10 becomes

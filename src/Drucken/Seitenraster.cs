@@ -34,11 +34,11 @@ public static class Seitenraster
     ArgumentNullException.ThrowIfNull(auftrag);
     var baum = auftrag.BaueSeite(index);
     // Maßstab 300/96.
-    ((UIElement)baum).Skalierung = StandardDpi / 96.0;
+    baum.Skalierung = StandardDpi / 96.0;
     LayoutManager.Aktualisiere(baum, auftrag.Einrichtung.Seite);
 
     var ctx = new Media.DrawingContext();
-    ((Visual)baum).Zeichne(ctx);
+    baum.Zeichne(ctx);
     return ctx.Close();
   }
 

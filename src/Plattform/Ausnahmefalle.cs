@@ -67,11 +67,11 @@ public static class Ausnahmefalle
         if (ereignis is null) return;
         ExceptionDispatchInfo? erste = null;
         // Calls each subscriber on its own so that one throwing subscriber does not skip the rest.
-        foreach (var schritt in ereignis.GetInvocationList())
+        foreach (var schritt in Delegate.EnumerateInvocationList(ereignis))
         {
             try
             {
-                ((Action<T>)schritt)(wert);
+                schritt(wert);
             }
             catch (Exception ausnahme)
             {

@@ -227,8 +227,8 @@ public sealed class Fensterbindung : IDisposable {
 
     /// <summary>Übernimmt die Sichtraum-Einzüge des Hosts in die Wurzel.</summary>
     private void UebernimmEinzuege() {
-        if (_fenster is not IHostEinzuege a) return;
-        var e = a.Einzuege;
+        if (_fenster is not IHostEinzuege host) return;
+        var e = host.Einzuege;
         Fensterwurzel.SetzeEinzuege(e.Sicher, e.Tastatur);
     }
 
@@ -252,20 +252,20 @@ public sealed class Fensterbindung : IDisposable {
     private void PruefeSystemmenue() {
         if (_fenster is not Dienste.IMenueleiste m || !m.HatSystemleiste) return;
         Systemmenuesuchen++;
-        var j = UI.Controls.Menu.Systemmenue(Fensterwurzel);
+        var menue = UI.Controls.Menu.Systemmenue(Fensterwurzel);
         // An unchanged menu is not handed to the host again.
-        if (j == _systemmenue) return;
+        if (menue == _systemmenue) return;
         _systemmenue?.SetzeImSystem(false);
-        _systemmenue = j;
-        j?.SetzeImSystem(true);
-        m.SetzeMenue(j);
+        _systemmenue = menue;
+        menue?.SetzeImSystem(true);
+        m.SetzeMenue(menue);
     }
 
     /// <summary>Verarbeitet einen Host-Takt.</summary>
     /// <param name="zeit">Die Zeit in Millisekunden.</param>
     private void BeiBildTakt(long zeit) {
         if (_geloest || _verborgen) return;
-        bool a, zeichnen;
+        bool brauchtTakt, zeichnen;
         // Validity is read before the frame because the frame itself measures; only a measure that
         // was invalid can have changed the system menu.
         bool vorher = Fensterwurzel.IsMeasureValid;
@@ -273,7 +273,7 @@ public sealed class Fensterbindung : IDisposable {
         // ignored; the decision is made after the frame.
         _imBild = true;
         try {
-            a = Eingabe.Takt(zeit);
+            brauchtTakt = Eingabe.Takt(zeit);
             ReadOnlySpan<PixelRechteck> schmutz = Darstellung.Zeichne(_fenster.Groesse, _fenster.Skalierung);
             zeichnen = schmutz.Length > 0;
             if (zeichnen) _fenster.ZeigeBereiche(schmutz, Darstellung.Flaeche);
@@ -297,9 +297,9 @@ public sealed class Fensterbindung : IDisposable {
                 if (!_gemeldet) { _gemeldet = true; Anwendung.Melde(new InvalidOperationException("Der Baum bleibt nach dem Layout ungültig (Layout-Schleife oder behandelte Ausnahme); es werden keine weiteren Bilder angefordert, bis sich etwas ändert.")); }
             }
         }
-        a |= Eingabe.BrauchtTakt;
+        brauchtTakt |= Eingabe.BrauchtTakt;
         // Animations or pending input always get a frame; dirty areas or invalid layout only while
         // not throttled, which is what ends a layout loop.
-        if (a || (!_gedrosselt && (!Fensterwurzel.SchmutzBereich.IsEmpty || !Fensterwurzel.IsMeasureValid || !Fensterwurzel.IsArrangeValid))) _fenster.FordereBildAn();
+        if (brauchtTakt || (!_gedrosselt && (!Fensterwurzel.SchmutzBereich.IsEmpty || !Fensterwurzel.IsMeasureValid || !Fensterwurzel.IsArrangeValid))) _fenster.FordereBildAn();
     }
 }

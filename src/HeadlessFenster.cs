@@ -85,23 +85,23 @@ public sealed class HeadlessFenster : IHostWindow, IZwischenablageFormate,
     /// <summary>Stellt den Ausgang des offenen Ziehens hinaus fest.</summary>
     public void BeendeZiehenHinaus(DragDropEffects wirkung)
     {
-        var h = _hinaus;
+        var hinaus = _hinaus;
         // The field is cleared before the task is completed. TrySetResult may run continuations
         // inline, and a continuation that starts a new drag must not have its task wiped out
         // afterwards. With no open drag, this does nothing.
         _hinaus = null;
         ZiehenHinaus = null;
-        h?.TrySetResult(wirkung);
+        hinaus?.TrySetResult(wirkung);
     }
 
     /// <summary>Läßt das offene Ziehen hinaus mit einem Fehler scheitern.</summary>
     public void ScheitereZiehenHinaus(Exception fehler)
     {
-        var h = _hinaus;
+        var hinaus = _hinaus;
         // Same order as in BeendeZiehenHinaus, for the same reason.
         _hinaus = null;
         ZiehenHinaus = null;
-        h?.TrySetException(fehler);
+        hinaus?.TrySetException(fehler);
     }
 
     /// <summary>Was die Pipette antwortet, wenn <see cref="BeiPipetteAsync"/> nicht gesetzt ist.</summary>

@@ -31,19 +31,19 @@ public sealed class BarriereStand
         ArgumentNullException.ThrowIfNull(weitere);
         // The root is entered first, so its id, including zero, is taken before any other node is
         // checked.
-        var mengen = new Dictionary<int, BarriereKnoten>() { [wurzel.Id] = wurzel };
+        var alle = new Dictionary<int, BarriereKnoten>() { [wurzel.Id] = wurzel };
         foreach (BarriereKnoten knoten in weitere)
         {
             // Zero is rejected for other nodes, and a repeated id, including the root's, throws
             // rather than replacing a node.
-            if (knoten.Id == 0 || !mengen.TryAdd(knoten.Id, knoten))
+            if (knoten.Id == 0 || !alle.TryAdd(knoten.Id, knoten))
             {
                 throw new ArgumentException($"Kennung {knoten.Id} ist 0 oder doppelt.", nameof(weitere));
             }
 
             // Checked after adding, so at most 10000 nodes including the root are accepted; the
             // 10001st throws.
-            if (mengen.Count > Barrierebaum.MaxKnoten)
+            if (alle.Count > Barrierebaum.MaxKnoten)
             {
                 throw new ArgumentException($"Mehr als {Barrierebaum.MaxKnoten} Knoten.", nameof(weitere));
             }
@@ -51,7 +51,7 @@ public sealed class BarriereStand
 
         // Built snapshots are never marked as shortened here; that flag only comes from the
         // internal constructor.
-        return new BarriereStand(mengen, wurzel, fokusId, version, false);
+        return new BarriereStand(alle, wurzel, fokusId, version, false);
     }
 
     /// <summary>Der Wurzelknoten.</summary>

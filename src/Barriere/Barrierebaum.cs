@@ -756,13 +756,13 @@ public sealed class Barrierebaum : IAutomationsBeobachter
         var stelle = new int[anzahl];
         var zahl = new long[anzahl];
         var knoten = new int[anzahl];
-        var losung = 0;
+        var n = 0;
         for (var i = 0; i < kinder.Length; i++)
             if (_neu.TryGetValue(kinder[i], out var k) && schluessel(k) >= 0)
-                (stelle[losung], zahl[losung], knoten[losung], losung) = (i, schluessel(k), kinder[i], losung + 1);
+                (stelle[n], zahl[n], knoten[n], n) = (i, schluessel(k), kinder[i], n + 1);
         Array.Sort(zahl, knoten);
-        for (losung = 0; losung < anzahl; losung++)
-            kinder[stelle[losung]] = knoten[losung];
+        for (n = 0; n < anzahl; n++)
+            kinder[stelle[n]] = knoten[n];
     }
 
     private void SammleKinder(Visual v, int eltern, int tiefe)

@@ -51,7 +51,7 @@ public sealed partial class PdfSchreiber : IPdfMittel
 
     // Vektorseiten und Gruppen: werden erst beim Schliessen geschrieben, wenn die Glyphencodes
     // der eingebetteten Schriften feststehen.
-    private readonly List<(int Nummer, string Inhalt, double B, double H, bool GliederungsObjekt)> _aufgeschoben = [];
+    private readonly List<(int Nummer, string Inhalt, double B, double H, bool Gruppe)> _aufgeschoben = [];
 
     /// <param name="ziel">Zum Schreiben offener Datenstrom; wird NICHT geschlossen (das macht der Aufrufer).</param>
     /// <param name="titel">PDF-Titel (Dokumentinfo /Title).</param>
@@ -481,11 +481,11 @@ public sealed partial class PdfSchreiber : IPdfMittel
     /// <summary>Haengt ein Teilwoerterbuch der Ressourcen an, falls es Eintraege hat.</summary>
     private static void Liste(StringBuilder r, string art, IEnumerable<(string Name, int Ref)> eintraege)
     {
-        var satzlaufzeiten = eintraege.ToList();
-        if (satzlaufzeiten.Count == 0)
+        var alle = eintraege.ToList();
+        if (alle.Count == 0)
             return;
         r.Append(' ').Append(art).Append(" <<");
-        foreach (var (name, num) in satzlaufzeiten)
+        foreach (var (name, num) in alle)
             r.Append(" /").Append(name).Append(' ').Append(num).Append(" 0 R");
         r.Append(" >>");
     }

@@ -301,12 +301,12 @@ public static class Pixelkopie
         // Clipping to both the source and the target keeps every row slice below within range.
         bereich = bereich.Schnitt(quelle.Gesamt).Schnitt(new PixelRechteck(0, 0, zielSchritt, zielHoehe));
         if (bereich.IstLeer) return 0;
-        var bilder = quelle.Pixel.AsSpan();
+        var pixel = quelle.Pixel.AsSpan();
         for (var y = bereich.Y; y < bereich.Unten; y++)
         {
             // Source rows are laid out contiguously with no padding, so the row stride is the
             // source width.
-            var von = bilder.Slice(y * quelle.Breite + bereich.X, bereich.Breite);
+            var von = pixel.Slice(y * quelle.Breite + bereich.X, bereich.Breite);
             var nach = ziel.Slice(y * zielSchritt + bereich.X, bereich.Breite);
             if (rotBlauTauschen)
                 Tausche(von, nach);

@@ -85,11 +85,11 @@ public static class Ziehformate
     /// Datei-URIs mit einem anderen Rechner werden verworfen.
     /// </remarks>
     /// <returns>(lokale Pfade, übrige Adressen).</returns>
-    public static (IReadOnlyList<string> Pfade, IReadOnlyList<Uri> Grenzen) LiesUriListe(string text)
+    public static (IReadOnlyList<string> Pfade, IReadOnlyList<Uri> Adressen) LiesUriListe(string text)
     {
         ArgumentNullException.ThrowIfNull(text);
         var pfade = new List<string>();
-        var grenzen = new List<Uri>();
+        var adressen = new List<Uri>();
         // Splitting on LF only works for CRLF lists because Trim removes the trailing CR; lines
         // after the first MaxEintraege, comments and blanks included, are ignored.
         foreach (var rohzeile in text.Split('\n').Take(MaxEintraege))
@@ -102,9 +102,9 @@ public static class Ziehformate
             {
                 pfade.Add(new UriBuilder(u) { Host = "" }.Uri.LocalPath);
             }
-            else if (!u.IsFile) grenzen.Add(u);
+            else if (!u.IsFile) adressen.Add(u);
         }
-        return (pfade, grenzen);
+        return (pfade, adressen);
     }
 
     /// <summary>
@@ -117,10 +117,10 @@ public static class Ziehformate
         var daten = new DataObject();
         if (typen.TryGetValue(UriListe, out var uriB))
         {
-            var (pfade, grenzen) = LiesUriListe(Utf8Inhalt(uriB));
+            var (pfade, adressen) = LiesUriListe(Utf8Inhalt(uriB));
             // Paths are stored both as file names and as Pfaddatei entries.
             if (pfade.Count > 0) { daten.SetFiles(pfade); daten.SetDateien([.. pfade.Select(p => (Datei)new Pfaddatei(p))]); }
-            if (grenzen.Count > 0) daten.SetAdressen(grenzen);
+            if (adressen.Count > 0) daten.SetAdressen(adressen);
         }
         // Only the first text format found in this order is used, so UTF-8 text wins over the
         // others.

@@ -647,9 +647,7 @@ public sealed class HeadlessFenster : IHostWindow, IZwischenablageFormate,
     {
         // Non-finite, zero or negative values fall back to 1, and everything else is clamped. For
         // example, 0 gives 1, 0.1 gives 0.25 and 40 gives 16. The change is always reported.
-        Skalierung = double.IsFinite(skalierung) && skalierung > 0
-            ? Math.Clamp(skalierung, Plattformmass.MinSkalierung, Plattformmass.MaxSkalierung)
-            : 1;
+        Skalierung = Plattformmass.Begrenze(skalierung);
         Melde(new FensterAenderung(FensterAenderungsArt.Skalierung, Groesse, Skalierung));
     }
 
